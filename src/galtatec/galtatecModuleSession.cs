@@ -1,0 +1,7 @@
+namespace Celeste.Mod.galtatec;
+
+/// <summary>
+/// Empty; exists only so the module has a session type.
+/// </summary>
+public class galtatecModuleSession : EverestModuleSession {
+}
