@@ -74,7 +74,7 @@ public class AlwaysZeroDeathsController : Entity {
         ILCursor incrementDeathCursor = cursor.Clone();
         
         bool skipDeathIndex_success = cursor.TryGotoNext(MoveType.AfterLabel,
-            instr => instr.MatchCallvirt<SaveData>("AddDeath"));
+            instr => instr.MatchStfld<Session>("Deaths"));
         if (!skipDeathIndex_success) {
             logHookFailure("going after the death incrementing");
             return;
@@ -86,14 +86,14 @@ public class AlwaysZeroDeathsController : Entity {
         
         // add our hook
         cursor.EmitDelegate(shouldJumpPastDeathIncrement);
-        // When the controller exists, execution jumps past the increment straight to the AddDeath
-        // call.
+        // When the controller exists, execution jumps past the increment straight to the store,
+        // which writes the unchanged count back.
         cursor.EmitBrtrue(jumpPastDeathIncrement);
         
         // reset cursor to jump after normal death increment
         cursor = skipDeathCursor;
-        // The label sits before AddDeath, so that call still runs, and the AddDeath hook skips it
-        // itself.
+        // The label sits on the store of Deaths, where the stack holds the same session and count
+        // as at the branch; AddDeath still runs after it, and the AddDeath hook skips it itself.
         cursor.MarkLabel(jumpPastDeathIncrement);
     }
     private static void patch_SpeedrunTool_UpdateTimeAndDeaths(ILContext il) {
@@ -101,7 +101,7 @@ public class AlwaysZeroDeathsController : Entity {
         Type celesteExtensionType = Type.GetType("Celeste.Mod.SpeedrunTool.Extensions.CelesteExtensions, SpeedrunTool, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null");
         MethodInfo method_IsPlayerDead = celesteExtensionType.GetMethod("IsPlayerDead");
         
-        bool isDeadIndex = cursor.TryGotoNext(MoveType.AfterLabel,
+        bool isDeadIndex = cursor.TryGotoNext(MoveType.After,
             instr => instr.MatchCall(method_IsPlayerDead));
         if (!isDeadIndex) {
             Logger.Error("welmemex", "failed to hook speedruntool! report to jdoe or drasario");

@@ -30,7 +30,7 @@ public class RisingBlizzardTrigger : Trigger
     {
         speed = data.Float("RisingSpeed", -30f);
         tag = data.String("ParallaxTag", "blizzard");
-        fadeDuration = data.Float("fadeDuration", -30f);
+        fadeDuration = data.Float("fadeDuration", 30f);
         horizontalSpeed = data.Int("HorizontalSpeed", -1200);
         enableFlag = data.Attr("enableFlag", "");
 
@@ -112,9 +112,8 @@ public class RisingBlizzardTrigger : Trigger
 
         yield return delay;
 
-        // The fade is frame-driven with progress measured by DeltaTime / duration. The default
-        // fadeDuration of -30 makes p fall, so the loop never ends and Alpha keeps moving away
-        // from 1.
+        // The fade is frame-driven with progress measured by DeltaTime / duration, so the default
+        // fadeDuration of 30 takes 30 seconds to reach 1.
         for (float p = 0f; p < 1f; p += Engine.DeltaTime / duration)
         {
             pa.ForEach(parallax => parallax.Alpha = from + (to - from) * p);
