@@ -175,6 +175,7 @@ public class ProximityBonfire : Entity {
         text.Entered = true;
         text.Activated = true;
         text.Finished = true;
+        text.FinalStringLen = text.Str.Length;
         textVisibility = 0f;
         textState = TextState.Proximity;
         ApplyTextVisibility();
