@@ -54,10 +54,9 @@ namespace Celeste.Mod {
             }
         }
 
-        public static readonly List<EverestModule> Modules = new();
-
         public static class Loader {
             private static readonly Dictionary<Assembly, (EverestModule Module, List<string> Ids, List<string> DialogKeys)> loaded = new();
+            private static readonly HashSet<string> dialogFiles = new();
 
             // Creates the assembly's module with its data objects and loads it, registers its
             // [CustomEntity] classes and reads the Dialog/English.txt beside it (once per file).
@@ -69,7 +68,6 @@ namespace Celeste.Mod {
                     module._Session = Create<EverestModuleSession>(module.SessionType);
                     module._SaveData = Create<EverestModuleSaveData>(module.SaveDataType);
                     module.Load();
-                    Modules.Add(module);
                 }
                 List<string> ids = new();
                 foreach (Type type in assembly.GetTypes()) {
@@ -80,9 +78,8 @@ namespace Celeste.Mod {
                         }
                     }
                 }
-                string dialog = Path.Combine(Path.GetDirectoryName(assembly.Location), "Dialog", "English.txt");
-                bool fresh = File.Exists(dialog) && !loaded.Values.Any(mod => mod.DialogKeys.Count > 0 && mod.DialogKeys[0] == dialog);
-                List<string> keys = fresh ? [dialog, .. Dialog.Language.Read(dialog)] : new();
+                string dialog = DialogFile(assembly);
+                List<string> keys = File.Exists(dialog) && dialogFiles.Add(dialog) ? Dialog.Language.Read(dialog) : new();
                 loaded[assembly] = (module, ids, keys);
                 return module;
             }
@@ -90,17 +87,18 @@ namespace Celeste.Mod {
             public static void UnloadMod(Assembly assembly) {
                 if (!loaded.Remove(assembly, out var mod))
                     return;
-                if (mod.Module != null) {
-                    mod.Module.Unload();
-                    Modules.Remove(mod.Module);
-                }
+                mod.Module?.Unload();
                 foreach (string id in mod.Ids)
                     Level.EntityLoaders.Remove(id);
-                foreach (string key in mod.DialogKeys.Skip(1)) {
+                if (mod.DialogKeys.Count > 0)
+                    dialogFiles.Remove(DialogFile(assembly));
+                foreach (string key in mod.DialogKeys) {
                     Dialog.Language.Dialog.Remove(key);
                     Dialog.Language.Cleaned.Remove(key);
                 }
             }
+
+            private static string DialogFile(Assembly assembly) => Path.Combine(Path.GetDirectoryName(assembly.Location), "Dialog", "English.txt");
 
             private static T Create<T>(Type type) where T : class => type == null ? null : (T)Activator.CreateInstance(type);
 
