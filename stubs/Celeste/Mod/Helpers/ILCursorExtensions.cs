@@ -1,4 +1,4 @@
-// Stand-in for MonoMod's Celeste helpers: TryGotoNextBestFit finds the shortest in-order (not necessarily adjacent) match.
+// Stand-in for the mod loader's IL helper: TryGotoNextBestFit finds the shortest in-order (not necessarily adjacent) match.
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
