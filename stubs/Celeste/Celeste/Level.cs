@@ -147,7 +147,7 @@ public class Level : Scene {
 }
 
 public class LevelExit : Scene {
-    public enum Mode { SaveAndQuit, GiveUp, Restart, Completed }
+    public enum Mode { SaveAndQuit }
 
     public Mode ExitMode;
     public Session Session;

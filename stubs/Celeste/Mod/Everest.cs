@@ -130,7 +130,6 @@ namespace Celeste.Mod {
         }
 
         public static void Info(string tag, string message) => Log(LogLevel.Info, tag, message);
-        public static void Warn(string tag, string message) => Log(LogLevel.Warn, tag, message);
         public static void Error(string tag, string message) => Log(LogLevel.Error, tag, message);
     }
 

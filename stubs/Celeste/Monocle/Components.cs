@@ -105,7 +105,6 @@ public class Tween : Component {
 public static class Ease {
     public delegate float Easer(float t);
 
-    public static readonly Easer Linear = t => t;
     public static readonly Easer CubeIn = t => t * t * t;
     public static readonly Easer CubeOut = t => 1f - CubeIn(1f - t);
     public static readonly Easer CubeInOut = t => t <= 0.5f ? CubeIn(t * 2f) / 2f : 1f - CubeIn((1f - t) * 2f) / 2f;

@@ -8,8 +8,6 @@ public struct Vector2 {
     public float X, Y;
     public Vector2(float x, float y) { X = x; Y = y; }
     public static Vector2 Zero => new(0, 0);
-    public static Vector2 One => new(1, 1);
-    public static Vector2 UnitX => new(1, 0);
     public static Vector2 UnitY => new(0, 1);
     public float Length() => MathF.Sqrt(X * X + Y * Y);
     public static Vector2 Normalize(Vector2 v) => v / v.Length();
@@ -19,9 +17,7 @@ public struct Vector2 {
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2 operator -(Vector2 a) => new(-a.X, -a.Y);
     public static Vector2 operator *(Vector2 a, float s) => new(a.X * s, a.Y * s);
-    public static Vector2 operator *(float s, Vector2 a) => new(a.X * s, a.Y * s);
     public static Vector2 operator /(Vector2 a, float s) => new(a.X / s, a.Y / s);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
     public static bool operator ==(Vector2 a, Vector2 b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public override bool Equals(object o) => o is Vector2 v && this == v;
@@ -65,7 +61,6 @@ public struct Color {
     public static Color DarkRed => new(139, 0, 0);
     public static Color Transparent => new(0, 0, 0, 0);
     public static Color White => new(255, 255, 255);
-    public static Color Black => new(0, 0, 0);
     public static Color LimeGreen => new(50, 205, 50);
     public static Color Orange => new(255, 165, 0);
     public static Color Gray => new(128, 128, 128);
@@ -83,12 +78,10 @@ public struct Rectangle {
     public int Top => Y;
     public int Bottom => Y + Height;
     public bool Contains(int x, int y) => x >= X && x < Right && y >= Y && y < Bottom;
-    public bool Intersects(Rectangle r) => r.Left < Right && Left < r.Right && r.Top < Bottom && Top < r.Bottom;
 }
 
 public static class MathHelper {
     public static float Lerp(float a, float b, float t) => a + (b - a) * t;
-    public static float Clamp(float v, float min, float max) => Math.Clamp(v, min, max);
 }
 
 public class GraphicsDeviceManager {
