@@ -116,6 +116,21 @@ public class TriggerTests {
         Assert.Equal([1f, 1f], l.Foreground.Backdrops.Select(b => b.Alpha));
     }
 
+    static int BlizzardFrameDraws(int horizontalSpeed) {
+        Level l = L(P + G, Bz(400, $$""", "HorizontalSpeed": {{horizontalSpeed}}"""));
+        Mv(l, 200, 180);
+        Mv(l, 420, 180, 2);
+        int c = Draw.Calls;
+        Engine.Frame();
+        return Draw.Calls - c;
+    }
+
+    [Fact]
+    public void BlizzardStillSnowDraws() {
+        using Host h = new("");
+        Assert.Equal(BlizzardFrameDraws(-1200), BlizzardFrameDraws(0));
+    }
+
     static Level Rise(out Player p) {
         Level l = L(P + G, Bz(400, """, "RisingSpeed": -300"""));
         p = Mv(l, 200, 180);

@@ -286,7 +286,7 @@ public class RisingBlizzardTrigger : Trigger
                     float lambda = parentTrigger.WaveXWavelength;
                     // T is a time period taken from a distance divided by a speed. A
                     // HorizontalSpeed of 0 makes T infinite and omega zero, which freezes the wave
-                    // over time. The division at 265 then gives NaN rotations.
+                    // over time, and the tilt below then takes no time term.
                     float T = parentTrigger.WaveTWavelength / HorizontalSpeed;
                     float k = 2 * MathF.PI / lambda;
                     float omega = 2 * MathF.PI / T;
@@ -299,7 +299,7 @@ public class RisingBlizzardTrigger : Trigger
                     // The tilt adds the slope along x to a term built from the time derivative
                     // divided by the horizontal speed. Flakes therefore lean with the local slope
                     // of the moving wave.
-                    float rotation = MathF.Atan(d_y_x) + MathF.Atan(d_y_t / HorizontalSpeed);
+                    float rotation = MathF.Atan(d_y_x) + MathF.Atan(HorizontalSpeed == 0 ? 0 : d_y_t / HorizontalSpeed);
                     // The scale stretches each snow flake to four times its width, so it reads as
                     // a streak.
                     snow.DrawCentered(position + bubbles[index].Position + Vector2.UnitY * y, Color.White * bubbles[index].Alpha * Opacity, new(4f, 1 / Math.Max(1, 1)), rotation);

@@ -20,7 +20,11 @@ public class MTexture {
     public Texture2D Texture;
     public MTexture(int width, int height) { Width = width; Height = height; Texture = new(null, width, height); }
     public void DrawCentered(Vector2 position, Color color, Vector2 scale) => Draw.SpriteBatch.Draw(Texture, position, color);
-    public void DrawCentered(Vector2 position, Color color, Vector2 scale, float rotation) => Draw.SpriteBatch.Draw(Texture, position, color);
+    // A rotation that is not a number turns the quad's corners into NaN, so nothing shows.
+    public void DrawCentered(Vector2 position, Color color, Vector2 scale, float rotation) {
+        if (!float.IsNaN(rotation))
+            Draw.SpriteBatch.Draw(Texture, position, color);
+    }
 }
 
 public class Atlas {
