@@ -196,6 +196,12 @@ public class RisingBlizzardTrigger : Trigger
 
         }
 
+        public void DisposeBlurryTextures()
+        {
+            foreach (var texture in pre_rendered_blurry_blobs)
+                texture.Dispose();
+        }
+
         public override void Update()
         {
             base.Update();
@@ -357,6 +363,13 @@ public class RisingBlizzardTrigger : Trigger
             Y = SceneAs<Level>().Bounds.Bottom + 16;
         }
 
+
+        public override void Removed(Scene scene)
+        {
+            base.Removed(scene);
+            // The blob textures are made for each blizzard, so they go with it.
+            bottomRect.DisposeBlurryTextures();
+        }
 
         public override void Awake(Scene scene)
         {

@@ -3,9 +3,11 @@ using System;
 
 namespace Microsoft.Xna.Framework.Graphics;
 
-public class Texture2D {
+public class Texture2D : IDisposable {
     public int Width, Height;
+    public bool IsDisposed { get; private set; }
     public Texture2D(GraphicsDevice device, int width, int height) { Width = width; Height = height; }
+    public void Dispose() => IsDisposed = true;
 }
 
 public class RenderTarget2D : Texture2D {
