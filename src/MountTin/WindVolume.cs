@@ -23,7 +23,7 @@ public static class WindVolume {
     /// </summary>
     private static void OnLevelUpdate(On.Celeste.Level.orig_Update orig, Level self) {
         orig.Invoke(self);
-        if (self.Session.Area.SID != "pelvelio/MountTin/MountTin")
+        if (self.Session.Area.SID != AreaTitles.MapSID)
             return;
         Audio.CurrentAmbienceEventInstance?.setVolume(Volume);
         applied = true;
