@@ -17,10 +17,10 @@ public class GlobalAlternatingWindTrigger : Trigger {
     private const float SpeedMultiplier = 400f;
     private int currentDir;
     private WindController windController;
-    private IEnumerator corotinoid;
+    private IEnumerator windCycle;
 
     public GlobalAlternatingWindTrigger(EntityData data, Vector2 offset) : base(data, offset) {
-        corotinoid = CustomAlternatingWind();
+        windCycle = CustomAlternatingWind();
     }
 
     public override void Added(Scene scene)
@@ -32,10 +32,10 @@ public class GlobalAlternatingWindTrigger : Trigger {
     public override void Update() {
         waitTimer -= Engine.DeltaTime;
         if (waitTimer > 0) return;
-        corotinoid.MoveNext();
+        windCycle.MoveNext();
         // Adding the leftover negative timer keeps the cycle from drifting; for example, a timer
         // at -0.01 when the 3s step yields becomes 2.99.
-        waitTimer = (float) corotinoid.Current + waitTimer;
+        waitTimer = (float) windCycle.Current + waitTimer;
     }
 
 
