@@ -172,7 +172,7 @@ public class RisingBlizzardTrigger : Trigger
             {
                 // The scale grows from 0.5 to 3.5 across the five textures, for example i = 2
                 // gives 0.5 * 4 = 2. The 25 px margin on each side leaves room for the randomly
-                // offset copies drawn at 175.
+                // offset copies drawn below.
                 Vector2 scale = new Vector2(.5f, .5f) * (1 + 1.5f * i);
                 int textureWidth = (int)(blob.Width * scale.X + extra_space * 2);
                 int textureHeight = (int)(blob.Height * scale.Y + extra_space * 2);
@@ -225,40 +225,39 @@ public class RisingBlizzardTrigger : Trigger
         public override void Render()
         {
             // The gameplay sprite batch has to be closed before raw vertices are drawn and
-            // reopened afterwards at 238, so the two do not interleave.
+            // reopened afterwards, so the two do not interleave.
             GameplayRenderer.End();
 
             // The vertex mesh is rebuilt only when dirty is set. CenterColor is scaled by Opacity
-            // just for this rebuild and restored at 231, so the fade does not compound across
+            // just for this rebuild and restored after it, so the fade does not compound across
             // rebuilds.
             if (dirty)
             {
                 var oldCenter = CenterColor;
                 CenterColor *= Opacity;
                 Vector2 topLeft = Vector2.Zero;
-                Vector2 a = topLeft;
-                Vector2 a2 = topLeft + new Vector2(Width, 0.0f);
-                Vector2 a3 = topLeft + new Vector2(0.0f, Height);
-                Vector2 a4 = topLeft + new Vector2(Width, Height);
-                Vector2 vector = new Vector2(Math.Min(Fade, Width / 2f), Math.Min(Fade, Height / 2f));
+                Vector2 topRight = topLeft + new Vector2(Width, 0.0f);
+                Vector2 bottomLeft = topLeft + new Vector2(0.0f, Height);
+                Vector2 bottomRight = topLeft + new Vector2(Width, Height);
+                Vector2 fadeSize = new Vector2(Math.Min(Fade, Width / 2f), Math.Min(Fade, Height / 2f));
                 vertCount = 0;
                 if (OnlyMode == OnlyModes.None)
                 {
-                    Edge(ref this.vertCount, a, a2, vector.Y, vector.X);
-                    Edge(ref this.vertCount, a2, a4, vector.X, vector.Y);
-                    Edge(ref this.vertCount, a4, a3, vector.Y, vector.X);
-                    Edge(ref this.vertCount, a3, a, vector.X, vector.Y);
-                    Quad(ref this.vertCount, a + vector, a2 + new Vector2(-vector.X, vector.Y), a4 - vector, a3 + new Vector2(vector.X, -vector.Y), CenterColor);
+                    Edge(ref this.vertCount, topLeft, topRight, fadeSize.Y, fadeSize.X);
+                    Edge(ref this.vertCount, topRight, bottomRight, fadeSize.X, fadeSize.Y);
+                    Edge(ref this.vertCount, bottomRight, bottomLeft, fadeSize.Y, fadeSize.X);
+                    Edge(ref this.vertCount, bottomLeft, topLeft, fadeSize.X, fadeSize.Y);
+                    Quad(ref this.vertCount, topLeft + fadeSize, topRight + new Vector2(-fadeSize.X, fadeSize.Y), bottomRight - fadeSize, bottomLeft + new Vector2(fadeSize.X, -fadeSize.Y), CenterColor);
                 }
                 else if (OnlyMode == OnlyModes.OnlyTop)
                 {
-                    Edge(ref this.vertCount, a, a2, vector.Y, 0.0f);
-                    Quad(ref this.vertCount, a + new Vector2(0.0f, vector.Y), a2 + new Vector2(0.0f, vector.Y), a4, a3, CenterColor);
+                    Edge(ref this.vertCount, topLeft, topRight, fadeSize.Y, 0.0f);
+                    Quad(ref this.vertCount, topLeft + new Vector2(0.0f, fadeSize.Y), topRight + new Vector2(0.0f, fadeSize.Y), bottomRight, bottomLeft, CenterColor);
                 }
                 else if (OnlyMode == OnlyModes.OnlyBottom)
                 {
-                    Edge(ref this.vertCount, a4, a3, vector.Y, 0.0f);
-                    Quad(ref this.vertCount, a, a2, a4 + new Vector2(0.0f, -vector.Y), a3 + new Vector2(0.0f, -vector.Y), CenterColor);
+                    Edge(ref this.vertCount, bottomRight, bottomLeft, fadeSize.Y, 0.0f);
+                    Quad(ref this.vertCount, topLeft, topRight, bottomRight + new Vector2(0.0f, -fadeSize.Y), bottomLeft + new Vector2(0.0f, -fadeSize.Y), CenterColor);
                 }
 
                 dirty = false;
@@ -271,9 +270,7 @@ public class RisingBlizzardTrigger : Trigger
             GFX.DrawVertices(Matrix.CreateTranslation(new Vector3(renderPos + new Vector2(parallaxOffset, parallaxOffset), 0)) * camera.Matrix, verts, vertCount);
             GameplayRenderer.Begin();
 
-            var position = Entity.Position + Position;
             var snow = GFX.Game["particles/snow"];
-            var blob = GFX.Game["particles/blob"];
             for (int index = 0; index < bubbles.Length; ++index)
             {
                 if (index % 3 == 0)
@@ -283,7 +280,7 @@ public class RisingBlizzardTrigger : Trigger
                     // and 12 mod 5 cover 0 to 4.
                     var texture = pre_rendered_blurry_blobs[index % 5];
                     if (texture != null)
-                        Draw.SpriteBatch.Draw(texture, position + bubbles[index].Position, Color.White * Opacity);
+                        Draw.SpriteBatch.Draw(texture, renderPos + bubbles[index].Position, Color.White * Opacity);
                 }
                 else
                 {
@@ -308,7 +305,7 @@ public class RisingBlizzardTrigger : Trigger
                     float rotation = MathF.Atan(d_y_x) + MathF.Atan(HorizontalSpeed == 0 ? 0 : d_y_t / HorizontalSpeed);
                     // The scale stretches each snow flake to four times its width, so it reads as
                     // a streak.
-                    snow.DrawCentered(position + bubbles[index].Position + Vector2.UnitY * y, Color.White * bubbles[index].Alpha * Opacity, new(4f, 1 / Math.Max(1, 1)), rotation);
+                    snow.DrawCentered(renderPos + bubbles[index].Position + Vector2.UnitY * y, Color.White * bubbles[index].Alpha * Opacity, new(4f, 1f), rotation);
                 }
             }
         }
@@ -318,7 +315,7 @@ public class RisingBlizzardTrigger : Trigger
     [Tracked(false)]
     class RisingBlizzard : Entity
     {
-        public static Color[] Hot = [Calc.HexToColor("37b9e7") * 0, Calc.HexToColor("edf7f3") * 0, Calc.HexToColor("edf7f3") * 0.5f];
+        public static Color[] Colors = [Calc.HexToColor("37b9e7") * 0, Calc.HexToColor("edf7f3") * 0, Calc.HexToColor("edf7f3") * 0.5f];
         public float Speed = -30f;
         public Vector2? GoldenBerryTarget;
         public bool waiting;
@@ -374,10 +371,10 @@ public class RisingBlizzardTrigger : Trigger
         public override void Awake(Scene scene)
         {
             base.Awake(scene);
-            Player entity = Scene.Tracker.GetEntity<Player>();
+            Player player = Scene.Tracker.GetEntity<Player>();
             // When the player has just respawned, the wall creeps toward 32 px below them instead
             // of rising. This avoids killing the player immediately.
-            if (entity != null && entity.JustRespawned)
+            if (player != null && player.JustRespawned)
             {
                 waiting = true;
             }
@@ -442,8 +439,8 @@ public class RisingBlizzardTrigger : Trigger
         public IEnumerator DetatchGoldenBerry(Strawberry berry)
         {
             Vector2 from = berry.Position;
-            // The target is read before LoseFollower at 391 clears the leader.
-            Vector2 to = ((Follower)berry.Follower).Leader.Entity.Center + parentTrigger.DetachOffset;
+            // The target is read before LoseFollower below clears the leader.
+            Vector2 to = berry.Follower.Leader.Entity.Center + parentTrigger.DetachOffset;
 
             SimpleCurve curve = new SimpleCurve(from, to, from + (to - from) * 0.5f + new Vector2(0f, -64f));
             Audio.Play("event:/new_content/game/10_farewell/strawberry_gold_detach", from);
@@ -494,32 +491,31 @@ public class RisingBlizzardTrigger : Trigger
         {
             delay -= Engine.DeltaTime;
             X = SceneAs<Level>().Camera.X;
-            Player entity = Scene.Tracker.GetEntity<Player>();
+            Player player = Scene.Tracker.GetEntity<Player>();
             base.Update();
             Visible = true;
             if (waiting)
             {
-                if (entity != null && entity.JustRespawned)
+                if (player != null && player.JustRespawned)
                 {
-                    Y = Calc.Approach(Y, entity.Y + 32f, 32f * Engine.DeltaTime);
+                    Y = Calc.Approach(Y, player.Y + 32f, 32f * Engine.DeltaTime);
                 }
-                if (entity == null || !entity.JustRespawned)
+                if (player == null || !player.JustRespawned)
                 {
                     waiting = false;
                 }
             }
             else if (delay <= 0)
             {
-                float num = (fadingAway ? (-0.5f) : 1f);
-                Y += Speed * Engine.DeltaTime * num;
+                Y += Speed * Engine.DeltaTime * (fadingAway ? -0.5f : 1f);
             }
             lerp = Calc.Approach(lerp, 0f, Engine.DeltaTime * 4f);
             // These values are reapplied every frame, so any LavaRect defaults or changes made
             // elsewhere are overridden. The small wave amplitude set in the constructor is
             // replaced by 0 here.
-            bottomRect.SurfaceColor = Hot[0];
-            bottomRect.EdgeColor = Hot[1];
-            bottomRect.CenterColor = Hot[2];
+            bottomRect.SurfaceColor = Colors[0];
+            bottomRect.EdgeColor = Colors[1];
+            bottomRect.CenterColor = Colors[2];
             bottomRect.Spikey = 0f;
             bottomRect.UpdateMultiplier = 1f;
             bottomRect.Fade = 128;
