@@ -13,12 +13,10 @@ public enum MoveType { Before, After, AfterLabel }
 public class ILContext {
     public delegate void Manipulator(ILContext il);
 
-    public readonly MethodBase Method;
     public readonly List<CodeInstruction> Instrs;
     public readonly ILGenerator ILGenerator;
 
-    public ILContext(MethodBase method, List<CodeInstruction> instrs, ILGenerator generator) {
-        Method = method;
+    public ILContext(List<CodeInstruction> instrs, ILGenerator generator) {
         Instrs = instrs;
         ILGenerator = generator;
     }
@@ -118,9 +116,6 @@ public static class ILPatternMatchingExt {
     public static bool MatchLdfld<T>(this CodeInstruction instr, string name) => IsField<T>(instr, OpCodes.Ldfld, name);
 
     public static bool MatchStfld<T>(this CodeInstruction instr, string name) => IsField<T>(instr, OpCodes.Stfld, name);
-
-    public static bool MatchCallvirt<T>(this CodeInstruction instr, string name) =>
-        instr.opcode == OpCodes.Callvirt && instr.operand is MethodBase m && m.DeclaringType == typeof(T) && m.Name == name;
 
     public static bool MatchCall(this CodeInstruction instr, MethodBase method) =>
         instr.opcode == OpCodes.Call && instr.operand is MethodBase m && m == method;

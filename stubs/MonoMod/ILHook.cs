@@ -52,7 +52,7 @@ public class ILHook : IDisposable {
 
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase original) {
         List<CodeInstruction> instrs = instructions.ToList();
-        foreach (ILContext.Manipulator manipulator in Manipulators(original)) manipulator(new ILContext(original, instrs, generator));
+        foreach (ILContext.Manipulator manipulator in Manipulators(original)) manipulator(new ILContext(instrs, generator));
         return instrs;
     }
 }

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -53,8 +52,6 @@ public class MapData {
     public List<string[]> Foregrounds = new();
 
     public LevelData Get(string name) => Levels.First(level => level.Name == name);
-
-    public static MapData Load(string path) => Parse(JsonDocument.Parse(File.ReadAllText(path)).RootElement);
 
     public static MapData Parse(JsonElement map) {
         MapData data = new MapData { SID = map.GetProperty("sid").GetString() };

@@ -18,7 +18,6 @@ public class Player : Entity {
     public float varJumpTimer;
     public bool JustRespawned = true;
     public bool Dead;
-    public bool Dashing;
     public int Dashes = 1, MaxDashes = 1;
     public Leader Leader;
     private Vector2 spawnPosition;
@@ -61,7 +60,6 @@ public class Player : Entity {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DashBegin() {
         Dashes = Math.Max(0, Dashes - 1);
-        Dashing = true;
     }
 
     public bool RefillDash() {
